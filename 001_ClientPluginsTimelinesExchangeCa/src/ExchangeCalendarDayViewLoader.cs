@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// Loads the same calendar activities as the fetcher for the day view, off the calling thread,
+    /// and hands one shared result to every requested timeline.
+    /// </summary>
+    public class ExchangeCalendarDayViewLoader: IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory m_TimelineEntityFactory;
+        private readonly Office365Credentials m_Credentials;
+        private readonly Office365CalendarService m_Office365CalenderService;
+        private readonly IPE m_Ipe;
+        private readonly GlobalAppSettings m_globalAppSettings;
+
+        public ExchangeCalendarDayViewLoader(
+            ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        {
+            m_TimelineEntityFactory = timelineEntityFactory;
+            m_Credentials = credentials;
+            m_Office365CalenderService = office365CalenderService;
+            m_Ipe = iIpe;
+            m_globalAppSettings = globalAppSettings;
+        }
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime,
+            DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            // Runs on a worker thread queued below, so onLoadComplete is called from that thread
+            // and never from the caller of BeginLoad.
+            void Execute()
+            {
+                try
+                {
+                    int fromDate = fromLocalTime.ToManicTimeDate();
+                    int toDate = toLocalTime.ToManicTimeDate();
+                    
+                    SortedDictionary<DateTimeOffset, Office365CalendarActivity> activities = m_Office365CalenderService.GetCalendarActivities(
+                        m_Credentials, m_globalAppSettings.ExchangeCalendarSettings.MaxNumberOfCalendarsToShowInTimeline, fromDate, toDate,
+                        out List<string> failedCalendars);
+
+                    // ToArray materialises the list once, so every timeline in the result shares
+                    // the same activity instances. The entity factories use the first timeline
+                    // key; an empty dictionary would make First throw only when an activity
+                    // invokes a factory.
+                    Activity[] realActivities = activities.Values.Select(a => new ExchangeCalendarActivity(() =>
+                            m_TimelineEntityFactory.Create<Group>(timelinesWithTimestamps.Keys.First(t => t == t)), 
+                            () => m_TimelineEntityFactory.Create<Activity>(timelinesWithTimestamps.Keys.First(t => t == t)),
+                            a.Calendar, a.Subject, a.Body, a.WebLink, a.Location, a.StartTime, a.StartTimeZone, 
+                            a.EndTime, a.EndTimeZone, a.ShowAs, a.IsOnlineMeeting, a.OnlineMeetingUrl, a.OrganizerName, a.OrganizerEmail))
+                        .OrderBy(a => a.EndTime).ToArray();
+                    // Every timeline gets the same activities with no folders; the requested
+                    // timestamps are not used.
+                    var result = timelinesWithTimestamps.Keys.ToDictionary(t => t, t =>
+                        new DayViewLoadResult(realActivities, new Folder[0], null));
+                    onLoadComplete(result, null);
+                }
+                catch (Exception e)
+                {
+                    // On any failure each timeline maps to a null result and the exception is
+                    // passed along, so the callback still receives one entry per requested
+                    // timeline.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t =>
+                        (DayViewLoadResult) null), e);
+                }
+            }
+            // Returns immediately; results arrive only through onLoadComplete.
+            ThreadHelper.QueueUserWorkItem(Execute);
+        }
+    }
+}

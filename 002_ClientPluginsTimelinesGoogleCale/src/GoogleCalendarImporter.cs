@@ -1,0 +1,96 @@
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Time;
+using ManicTime.GoogleCalendar;
+using System;
+using System.Linq;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarImporter
+{
+    private readonly GoogleCalendarService _googleCalendarService;
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
+    {
+        _googleCalendarService = googleCalendarService;
+        _globalAppSettings = globalAppSettings;
+    }
+
+    public Activity[] GetEvents(
+        string timelineKey,
+        Func<Group> createGroup,
+        Func<Activity> createActivity,
+        string[] calendarIds,
+        DateTime from,
+        DateTime to)
+    {
+        // Blocks on the asynchronous fetch, so this call does not return until every requested
+        // calendar has answered.
+        return _googleCalendarService
+            .GetCalendarEvents(timelineKey, from, to, calendarIds)
+            .Result
+            .SelectMany(calendarEventGroup =>
+            {
+                string pluginTooltipDescription;
+
+                // The snapshot is re-read for each calendar, so a settings change during the
+                // import can shift later calendars differently.
+                DayStartShift dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+                var group = createGroup();
+
+                // Each calendar becomes one group, so all of its events share this group.
+                group.SourceId = calendarEventGroup.Id;
+                group.Color = calendarEventGroup.Color;
+
+                group.DisplayName = calendarEventGroup.Title;
+                group.DisplayKey = group.DisplayName;
+
+                // A timed event is kept only when its unshifted start is at or before the shifted
+                // start of from and its unshifted end is at or after the shifted start of to.
+                // All-day events always pass.
+                return calendarEventGroup
+                    .CalendarEvents
+                    .Where(c => c.IsAllDay ||
+                                (c.StartTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift) &&
+                                 c.EndTime.DateTime.FromUnshiftedDateTime() >= to.AsStartDate(dayStartShift)))
+                    .Select(e =>
+                    {
+                        var result = createActivity();
+
+                        // Prefixing the group id keeps the same event id in two calendars from
+                        // colliding.
+                        result.SourceId = $"{group.GroupId}_{e.Id}";
+                        result.DisplayName = e.Summary + (string.IsNullOrEmpty(e.Location)
+                            ? ""
+                            : " (" + e.Location + ")");
+                        result.Group = group;
+                        pluginTooltipDescription = e.Description;
+                        result.TooltipDescription = result.DisplayName.GetPluginTooltipDescription(pluginTooltipDescription);
+                        result.DetailsDescription = result.DisplayName.GetPluginDetailsDescription(pluginTooltipDescription);
+
+                        if (e.IsAllDay)
+                        {
+                            result.StartTime = from;
+                            result.EndTime = to;
+                            result.IsActive = false;
+                        }
+                        else
+                        {
+                            // Clips to the period. With from 9:00, to 17:00 and an event from 8:00
+                            // to 10:00, the result is 9:00 to 10:00.
+                            result.StartTime = from > e.StartTime.DateTime ? from : e.StartTime.DateTime;
+                            result.EndTime = to < e.EndTime.DateTime ? to : e.EndTime.DateTime;
+                        }
+
+                        return result;
+                    });
+            })
+            .ToArray();
+    }
+}

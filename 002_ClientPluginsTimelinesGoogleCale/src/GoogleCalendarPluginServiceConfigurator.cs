@@ -1,0 +1,19 @@
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext) : IServiceConfigurator
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        // One service instance, rooted at the plugin's content directory, is shared by everything
+        // registered below.
+        services.AddSingleton(new GoogleCalendarService(pluginContext.ContentDir));
+        services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddSingleton<GoogleCalendarDayViewLoader>();
+        // The importer is a singleton and receives the shared calendar service.
+        services.AddSingleton<GoogleCalendarImporter>();
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using Finkit.ManicTime.Common.BrowserData;
+using Newtonsoft.Json;
+using WebSocketSharp;
+using WebSocketSharp.Server;
+using BrowserMessage = Plugins.Socket.BrowserMessage;
+
+namespace Plugins.Socket
+{
+    public class DocumentExtension : WebSocketBehavior
+    {
+        public DocumentExtension()
+        {
+            IgnoreExtensions = true;
+        }
+
+        protected override void OnMessage(MessageEventArgs e)
+        {
+            var message = JsonConvert.DeserializeObject<BrowserMessage>(e.Data);
+            if (message.ProcessId.HasValue)
+                DocumentSocketServer.DocumentCacheById[message.ProcessId.Value] = message;
+            else
+                DocumentSocketServer.DocumentCacheByProcessName[message.ProcessName.ToLower()] = message;
+        }
+
+        protected override void OnOpen()
+        {
+        }
+
+        protected override void OnClose(CloseEventArgs e)
+        {
+        }
+
+        protected override void OnError(ErrorEventArgs e)
+        {
+        }
+    }
+}
