@@ -23,6 +23,11 @@ public class InventorRetriever : DocumentRetreiverBase
         // Matches the process name case-insensitively, so "Inventor" and "INVENTOR" both qualify.
         return String.Equals(application.ProcessName, "inventor", StringComparison.OrdinalIgnoreCase);
     }
+
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+        return GetActiveDocument();
+    }
     #endregion
     #region Retreivers
     private DocumentInfo GetActiveDocument()
