@@ -34,6 +34,7 @@ public class PluginHost
     public static readonly Assembly[] PluginAssemblies =
     {
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
+        typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,
         typeof(Plugins.AutoDeskInventor.AutoDeskInventorPluginServiceConfigurator).Assembly,
         typeof(Plugins.MsProject.MsProjectPluginServiceConfigurator).Assembly,
     };
