@@ -37,6 +37,7 @@ public class PluginHost
         typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,
         typeof(Plugins.AutoDeskInventor.AutoDeskInventorPluginServiceConfigurator).Assembly,
         typeof(Plugins.MsProject.MsProjectPluginServiceConfigurator).Assembly,
+        typeof(Plugins.Socket.SocketPluginServiceConfigurator).Assembly,
     };
 
     public GlobalAppSettings Settings { get; }
