@@ -9,11 +9,8 @@ using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.QueryLanguage;
-using Finkit.ManicTime.Shared.QueryLanguage.Nodes;
-using Finkit.ManicTime.Shared.Tags;
-using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -46,19 +43,28 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            SortedDictionary<DateTimeOffset, Office365CalendarActivity> activities = m_Office365CalenderService.GetCalendarActivities(
-                m_Credentials, m_globalAppSettings.ExchangeCalendarSettings.MaxNumberOfCalendarsToShowInTimeline, startDate, endDate, out List<string> failedCalendars);
-            
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline) timeline;
+            // The timeline's own stored token is used, so a restart needs no new sign-in and each
+            // account's timeline is read with its own token.
+            if (exchangeCalendarTimeline.AccessToken != null)
+            {
+                m_Credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            }
+            TimeSpan dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift();
+
             // Each activity gets factories rather than entities, so groups and activities are
-            // created against this timeline only when the activity asks for them. The dictionary
-            // is keyed by start time, so the explicit OrderBy re-sorts by end time.
-            foreach (Activity activity in activities.Values.Select(a => new ExchangeCalendarActivity(() =>
-                m_TimelineEntityFactory.Create<Group>(timeline), 
-                () => m_TimelineEntityFactory.Create<Activity>(timeline),
-                a.Calendar, a.Subject, a.Body, a.WebLink, a.Location, a.StartTime, a.StartTimeZone,
-                a.EndTime, a.EndTimeZone, a.ShowAs, a.IsOnlineMeeting, a.OnlineMeetingUrl, a.OrganizerName, a.OrganizerEmail))
-                .OrderBy(a => a.EndTime))
-                yield return activity;
+            // created against this timeline only when the importer asks for them. Days are read one
+            // by one and each day's activities are ordered by end time.
+            for (var date = startDate; date <= endDate; date++)
+            {
+                Activity[] activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline,
+                    () => m_TimelineEntityFactory.Create<Group>(timeline),
+                    () => m_TimelineEntityFactory.Create<Activity>(timeline),
+                    date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift),
+                    m_Office365CalenderService, m_Ipe.Decrypt, dayStartShift);
+                foreach (Activity activity in activities.OrderBy(a => a.EndTime))
+                    yield return activity;
+            }
         }
     }
 }

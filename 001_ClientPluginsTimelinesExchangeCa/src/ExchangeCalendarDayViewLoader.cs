@@ -10,7 +10,6 @@ using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -46,22 +45,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 try
                 {
-                    int fromDate = fromLocalTime.ToManicTimeDate();
-                    int toDate = toLocalTime.ToManicTimeDate();
-                    
-                    SortedDictionary<DateTimeOffset, Office365CalendarActivity> activities = m_Office365CalenderService.GetCalendarActivities(
-                        m_Credentials, m_globalAppSettings.ExchangeCalendarSettings.MaxNumberOfCalendarsToShowInTimeline, fromDate, toDate,
-                        out List<string> failedCalendars);
+                    // One result serves every requested timeline, read with the first timeline's
+                    // properties and stored token.
+                    var timeline = (ExchangeCalendarTimeline) timelinesWithTimestamps.Keys.First();
+                    if (timeline.AccessToken != null)
+                    {
+                        m_Credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+                    }
 
                     // ToArray materialises the list once, so every timeline in the result shares
                     // the same activity instances. The entity factories use the first timeline
-                    // key; an empty dictionary would make First throw only when an activity
-                    // invokes a factory.
-                    Activity[] realActivities = activities.Values.Select(a => new ExchangeCalendarActivity(() =>
-                            m_TimelineEntityFactory.Create<Group>(timelinesWithTimestamps.Keys.First(t => t == t)), 
+                    // key.
+                    Activity[] realActivities = ExchangeCalendarImporter.GetEvents(timeline,
+                            () => m_TimelineEntityFactory.Create<Group>(timelinesWithTimestamps.Keys.First(t => t == t)), 
                             () => m_TimelineEntityFactory.Create<Activity>(timelinesWithTimestamps.Keys.First(t => t == t)),
-                            a.Calendar, a.Subject, a.Body, a.WebLink, a.Location, a.StartTime, a.StartTimeZone, 
-                            a.EndTime, a.EndTimeZone, a.ShowAs, a.IsOnlineMeeting, a.OnlineMeetingUrl, a.OrganizerName, a.OrganizerEmail))
+                            fromLocalTime, toLocalTime, m_Office365CalenderService, m_Ipe.Decrypt,
+                            m_globalAppSettings.GetSnapshot().GetDayStartShift())
                         .OrderBy(a => a.EndTime).ToArray();
                     // Every timeline gets the same activities with no folders; the requested
                     // timestamps are not used.

@@ -1,6 +1,5 @@
 using System;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.UI;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 

@@ -33,6 +33,7 @@ public class PluginHost
 {
     public static readonly Assembly[] PluginAssemblies =
     {
+        typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPluginServiceConfigurator).Assembly,
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,
         typeof(Plugins.AutoDeskInventor.AutoDeskInventorPluginServiceConfigurator).Assembly,
@@ -171,7 +172,10 @@ public class PluginHost
         return error != null ? "dayview error: " + error.Message : Format(result[timeline].Activities);
     }
 
-    /// <summary>A timeline file holds the timeline type name, its key and its properties.</summary>
+    /// <summary>
+    /// A timeline file holds the timeline type name, its key and its properties; text is stored as
+    /// text, other values as JSON.
+    /// </summary>
     public Timeline LoadTimeline(string file)
     {
         using var json = JsonDocument.Parse(File.ReadAllText(file));
@@ -179,7 +183,7 @@ public class PluginHost
         var timeline = Services.Create(root.GetProperty("type").GetString(), root.GetProperty("type").GetString());
         timeline.TimelineKey = root.GetProperty("key").GetString();
         foreach (var property in root.GetProperty("properties").EnumerateObject())
-            timeline.Properties[property.Name] = property.Value.Clone();
+            timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
         return timeline;
     }
 
