@@ -15,13 +15,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     public int GroupColor
     {
       get => GetPropertyValueOrDefault<int>(StringTable.Lookup(14561));
-      set => Properties[StringTable.Lookup(14896)] = (object) value;
+      set => Properties[StringTable.Lookup(14561)] = (object) value;
     }
 
     public string[] CalendarsToShow
     {
       get => GetPropertyValueOrDefault<string[]>(StringTable.Lookup(14917));
-      set => Properties[StringTable.Lookup(15347)] = (object) value;
+      set => Properties[StringTable.Lookup(14917)] = (object) value;
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -15,5 +16,7 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         // The importer is a singleton and receives the shared calendar service.
         services.AddSingleton<GoogleCalendarImporter>();
+        // Transient: every run of the add-timeline wizard gets a fresh view model.
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -34,6 +34,7 @@ public class PluginHost
     public static readonly Assembly[] PluginAssemblies =
     {
         typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPluginServiceConfigurator).Assembly,
+        typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPluginServiceConfigurator).Assembly,
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,
         typeof(Plugins.AutoDeskInventor.AutoDeskInventorPluginServiceConfigurator).Assembly,

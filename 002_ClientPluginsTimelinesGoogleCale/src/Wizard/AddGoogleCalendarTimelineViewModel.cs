@@ -243,10 +243,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 if (this.credential == null) { return false; }
 
-                googleTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create(nameof(GoogleCalendarService), "");
+                googleTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "");
                 googleTimeline.TimelineKey = this.timelineKey;
                 googleTimeline.SourceAddress = "";
-                googleTimeline.SourceTypeName = nameof(GoogleCalendarService);
+                googleTimeline.SourceTypeName = GoogleCalendarPlugin.TimelineTypeName;
             }
             else
             {
