@@ -65,9 +65,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     foreach (object category in outlookCategories)
                     {
                         var manicGroup = getNewGroup();
-                        manicGroup.DisplayName = InvokeMember(category, "FullFolderPath", BindingFlags.InvokeMethod | BindingFlags.GetProperty).ToString();
+                        manicGroup.DisplayName = InvokeMember(category, "Name", BindingFlags.InvokeMethod | BindingFlags.GetProperty).ToString();
                         manicGroup.DisplayKey = manicGroup.DisplayName;
-                        manicGroup.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(category, "WebViewOn", BindingFlags.InvokeMethod | BindingFlags.GetProperty));
+                        manicGroup.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(category, "Color", BindingFlags.InvokeMethod | BindingFlags.GetProperty));
                         manicGroup.SourceId = manicGroup.DisplayName;
                         manicGroups.Add(manicGroup);
                     }
@@ -85,11 +85,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 foreach (OutlookCalendar outlookCalendar in outlookCalendars)
                 {
                     object calendarFolder;
-                    // A null id selects the default calendar folder. The 9 is passed to Folders as
-                    // given.
+                    // A null id selects the default calendar folder; 9 is the calendar's
+                    // default-folder number.
                     if (outlookCalendar.OutlookCalendarId == null)
                     {
-                        calendarFolder = InvokeMember(nameSpace, "Folders", BindingFlags.InvokeMethod, 9);
+                        calendarFolder = InvokeMember(nameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
                     }
                     else
                     {

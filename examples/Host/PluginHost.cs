@@ -35,6 +35,7 @@ public class PluginHost
     {
         typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPluginServiceConfigurator).Assembly,
         typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPluginServiceConfigurator).Assembly,
+        typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPluginServiceConfigurator).Assembly,
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,
         typeof(Plugins.AutoDeskInventor.AutoDeskInventorPluginServiceConfigurator).Assembly,
