@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks.Sources;
-using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Plugins.Timelines;

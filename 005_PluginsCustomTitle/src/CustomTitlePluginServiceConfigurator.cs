@@ -1,5 +1,3 @@
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;

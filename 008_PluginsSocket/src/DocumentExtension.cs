@@ -1,5 +1,4 @@
 using System;
-using Finkit.ManicTime.Common.BrowserData;
 using Newtonsoft.Json;
 using WebSocketSharp;
 using WebSocketSharp.Server;

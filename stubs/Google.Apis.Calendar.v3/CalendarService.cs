@@ -29,13 +29,11 @@ namespace Google.Apis.Calendar.v3.Data
         public string Id { get; set; }
         public string Summary { get; set; }
         public string Description { get; set; }
-        public string ColorId { get; set; }
         public string BackgroundColor { get; set; }
     }
 
     public class ColorDefinition
     {
         public string Background { get; set; }
-        public string Foreground { get; set; }
     }
 }

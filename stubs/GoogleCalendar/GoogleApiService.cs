@@ -44,7 +44,6 @@ public static class GoogleApiService
                 Id = c.Id,
                 Summary = c.Summary,
                 Description = c.Description,
-                ColorId = c.ColorId,
                 BackgroundColor = account.Colors[c.ColorId].Background
             }).ToList()
         });

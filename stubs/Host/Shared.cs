@@ -6,7 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 
 namespace Finkit.ManicTime.Shared.Logging
@@ -39,6 +39,11 @@ namespace Finkit.ManicTime.Shared
         }
     }
 
+    public static class AppSettingsHelper
+    {
+        public static string DataDir(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("dataDir");
+    }
+
     internal static class SettingValue
     {
         public static T Convert<T>(string value) =>
@@ -51,16 +56,14 @@ namespace Finkit.ManicTime.Shared.AppSettings
     public interface IGlobalAppSettingsSnapshot
     {
         T Get<T>(string key);
-        string DataDir();
-        DayStartShift GetDayStartShift();
     }
 
     public class GlobalAppSettings(string dataDir)
     {
-        private readonly ConcurrentDictionary<string, string> values = new();
+        private readonly ConcurrentDictionary<string, string> values = new() { ["dataDir"] = dataDir };
         private readonly List<Action<IGlobalAppSettingsSnapshot>> subscribers = new();
 
-        public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(new Dictionary<string, string>(values), dataDir);
+        public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(new Dictionary<string, string>(values));
 
         public IDisposable SafeSubscribe<T>(Action<T> onChanged) where T : IGlobalAppSettingsSnapshot
         {
@@ -90,13 +93,9 @@ namespace Finkit.ManicTime.Shared.AppSettings
             }
         }
 
-        private class Snapshot(Dictionary<string, string> values, string dataDir) : IGlobalAppSettingsSnapshot
+        private class Snapshot(Dictionary<string, string> values) : IGlobalAppSettingsSnapshot
         {
             public T Get<T>(string key) => values.TryGetValue(key, out var value) ? SettingValue.Convert<T>(value) : default;
-
-            public string DataDir() => dataDir;
-
-            public DayStartShift GetDayStartShift() => new(TimeSpan.Zero);
         }
 
         private class Subscription(Action dispose) : IDisposable
@@ -188,7 +187,6 @@ namespace Finkit.ManicTime.Shared.Helpers
 
         public TValue this[TKey key]
         {
-            get => GetValueOrDefault(key);
             set
             {
                 lock (entries)

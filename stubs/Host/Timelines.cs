@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
@@ -220,6 +220,8 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
     /// <summary>Dates are day numbers; a day runs from its start plus the shift to its last tick.</summary>
     public static class WindowsDayStartShiftHelper
     {
+        public static DayStartShift GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot) => new(TimeSpan.Zero);
+
         public static DateTime AsStartDateTime(this int date, TimeSpan dayStartShift) =>
             DateOnly.FromDayNumber(date).ToDateTime(TimeOnly.MinValue) + dayStartShift;
 

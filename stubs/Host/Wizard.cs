@@ -90,8 +90,6 @@ namespace Finkit.ManicTime.Common.Core
     public class DelegateCommand(Action execute)
     {
         public bool CanExecute { get; set; }
-
-        public void Execute() => execute();
     }
 }
 
