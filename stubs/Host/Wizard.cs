@@ -24,7 +24,6 @@ namespace Finkit.ManicTime.Client.Views
     public abstract class WizardModel<TState> : INotifyPropertyChanged where TState : new()
     {
         public event PropertyChangedEventHandler PropertyChanged;
-        public event EventHandler<MessageButtons> CloseRequested;
 
         public string Name { get; set; }
         public string HelpTopic { get; set; }
@@ -46,7 +45,9 @@ namespace Finkit.ManicTime.Client.Views
         {
         }
 
-        protected void OnCloseRequested(MessageButtons result) => CloseRequested?.Invoke(this, result);
+        protected void OnCloseRequested(MessageButtons result)
+        {
+        }
 
         protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
