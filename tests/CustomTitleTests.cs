@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Threading;
+using Autofac;
+using Plugins.CustomTitle;
 using Xunit;
 
 namespace Plugins.Tests;
@@ -8,13 +10,17 @@ namespace Plugins.Tests;
 public class CustomTitleTests : IDisposable
 {
     private readonly string home = Directory.CreateTempSubdirectory("config").FullName;
-    private readonly string commonRules = Path.Combine(AppContext.BaseDirectory, "ManicTimeCustomApps.txt");
     private readonly TestHost host;
+    private readonly string commonRules;
+    private readonly string localRules;
 
     public CustomTitleTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         host = new TestHost();
+        var retriever = host.Host.Container.Resolve<CustomTitleRetreiver>();
+        commonRules = retriever.GetCommonRulesFilePath();
+        localRules = retriever.GetLocalRulesFilePath();
     }
 
     public void Dispose()
@@ -25,8 +31,6 @@ public class CustomTitleTests : IDisposable
         Directory.Delete(home, true);
     }
 
-    private string LocalRules => Path.Combine(host.DataDir, "plugins", "Plugins.CustomTitle", "ManicTimeCustomApps.txt");
-
     private void WriteJumpList(params string[] entries)
     {
         var folder = Directory.CreateDirectory(Path.Combine(home, "Microsoft", "Windows", "Recent", "AutomaticDestinations"));
@@ -34,10 +38,10 @@ public class CustomTitleTests : IDisposable
     }
 
     [Fact]
-    public void LocalRulesGiveTheDocumentFromTheTitle()
+    public void localRulesGiveTheDocumentFromTheTitle()
     {
         File.WriteAllText(commonRules, "notepad.exe\t^(.+?) - Notepad$\t\tcommon $1\n");
-        File.WriteAllText(LocalRules, "# notepad.exe\t^(.+)$\nnotab\nnotepad.exe\t^(.+?) - Notepad$\n" +
+        File.WriteAllText(localRules, "# notepad.exe\t^(.+)$\nnotab\nnotepad.exe\t^(.+?) - Notepad$\n" +
                                       "write.exe\t^(.+?) - Write$\t^(.+?) - Write$\tGroup $1\tName $1\n");
 
         Assert.Equal("document: report.txt | report.txt | CustomTitle | ", host.Document("notepad.exe 42 - report.txt - Notepad"));
@@ -48,7 +52,7 @@ public class CustomTitleTests : IDisposable
     [Fact]
     public void FormatRuleThatDoesNotMatchAndEmptyGroupFallToTheNextRule()
     {
-        File.WriteAllText(LocalRules, "app.exe\t^(.+) - Draft$\t\tdraft $1\napp.exe\t^(x)?.*$\napp.exe\t^(?:\\[(.+)\\])?(.+?) - App$\n");
+        File.WriteAllText(localRules, "app.exe\t^(.+) - Draft$\t\tdraft $1\napp.exe\t^(x)?.*$\napp.exe\t^(?:\\[(.+)\\])?(.+?) - App$\n");
 
         Assert.Equal("document: draft a | draft a | CustomTitle | ", host.Document("app.exe 1 - a - Draft"));
         Assert.Equal("document: b | b | CustomTitle | ", host.Document("app.exe 1 - b - App"));
@@ -56,12 +60,12 @@ public class CustomTitleTests : IDisposable
     }
 
     [Fact]
-    public void EditedLocalRulesAreReloaded()
+    public void EditedlocalRulesAreReloaded()
     {
-        File.WriteAllText(LocalRules, "notepad.exe\t^(.+?) - Notepad$\n");
+        File.WriteAllText(localRules, "notepad.exe\t^(.+?) - Notepad$\n");
         Assert.Equal("document: a.txt | a.txt | CustomTitle | ", host.Document("notepad.exe 42 - a.txt - Notepad"));
 
-        File.WriteAllText(LocalRules, "notepad.exe\t^(.+?)\\.txt - Notepad$\n");
+        File.WriteAllText(localRules, "notepad.exe\t^(.+?)\\.txt - Notepad$\n");
         var document = "";
         for (var i = 0; i < 50 && document != "document: b | b | CustomTitle | "; i++)
         {
@@ -74,7 +78,7 @@ public class CustomTitleTests : IDisposable
     [Fact]
     public void JumpListGivesTheFullPathWhileEnabled()
     {
-        File.WriteAllText(LocalRules, "notepad.exe\t^(.+?) - Notepad$\n");
+        File.WriteAllText(localRules, "notepad.exe\t^(.+?) - Notepad$\n");
         WriteJumpList("/old/report.txt\t2026-11-01T10:00:00Z", "/docs/report.txt\t2026-12-01T10:00:00Z");
 
         Assert.Equal("document: report.txt | report.txt | CustomTitle | ", host.Document("notepad.exe 42 - report.txt - Notepad"));
@@ -85,7 +89,7 @@ public class CustomTitleTests : IDisposable
     [Fact]
     public void FoundPathIsCachedForTheSameTitleUntilTheTitleChanges()
     {
-        File.WriteAllText(LocalRules, "notepad.exe\t^(.+?) - Notepad$\n");
+        File.WriteAllText(localRules, "notepad.exe\t^(.+?) - Notepad$\n");
         WriteJumpList("/docs/report.txt\t2026-12-01T10:00:00Z");
         host.Run("set plugins.customTitle.jumpList.enabled true");
         Assert.Equal("document: report.txt | /docs/report.txt | CustomTitle | ", host.Document("notepad.exe 42 - report.txt - Notepad"));
@@ -99,7 +103,7 @@ public class CustomTitleTests : IDisposable
     [Fact]
     public void FailedLookupsAreRetriedUntilUsedUpThenTheTitleResultIsCached()
     {
-        File.WriteAllText(LocalRules, "notepad.exe\t^(.+?) - Notepad$\n");
+        File.WriteAllText(localRules, "notepad.exe\t^(.+?) - Notepad$\n");
         host.Run("set plugins.customTitle.jumpList.enabled true");
         for (var i = 0; i < 2; i++)
             Assert.Equal("document: a.txt | a.txt | CustomTitle | ", host.Document("notepad.exe 1 - a.txt - Notepad"));
@@ -124,7 +128,7 @@ public class CustomTitleRulesFileTests
     {
         var dataDir = Directory.CreateTempSubdirectory("data").FullName;
         var oldFile = Path.Combine(dataDir, "plugins", "customtitle.rules");
-        var newFile = Path.Combine(dataDir, "plugins", "Plugins.CustomTitle", "ManicTimeCustomApps.txt");
+        var newFile = new CustomTitleRetreiver(null, Path.Combine(dataDir, "plugins", "Plugins.CustomTitle"), null).GetLocalRulesFilePath();
         Directory.CreateDirectory(Path.GetDirectoryName(newFile));
         File.WriteAllText(oldFile, oldRules);
         if (newRules != null)
