@@ -58,8 +58,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // the same activity instances. The entity factories use the first timeline
                     // key.
                     Activity[] realActivities = ExchangeCalendarImporter.GetEvents(timeline,
-                            () => m_TimelineEntityFactory.Create<Group>(timelinesWithTimestamps.Keys.First(t => t == t)), 
-                            () => m_TimelineEntityFactory.Create<Activity>(timelinesWithTimestamps.Keys.First(t => t == t)),
+                            () => m_TimelineEntityFactory.Create<Group>(timeline), 
+                            () => m_TimelineEntityFactory.Create<Activity>(timeline),
                             fromLocalTime, toLocalTime, m_Office365CalenderService, m_Ipe.Decrypt,
                             m_globalAppSettings.GetSnapshot().GetDayStartShift())
                         .OrderBy(a => a.EndTime).ToArray();

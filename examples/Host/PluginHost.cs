@@ -182,7 +182,8 @@ public class PluginHost
     {
         using var json = JsonDocument.Parse(File.ReadAllText(file));
         var root = json.RootElement;
-        var timeline = Services.Create(root.GetProperty("type").GetString(), root.GetProperty("type").GetString());
+        var type = root.GetProperty("type").GetString();
+        var timeline = Services.Create(type, type);
         timeline.TimelineKey = root.GetProperty("key").GetString();
         foreach (var property in root.GetProperty("properties").EnumerateObject())
             timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
