@@ -136,6 +136,8 @@ public class ExchangeCalendarTests : IDisposable
                 <s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Body>
                 <m:FindItemResponse xmlns:m="http://schemas.microsoft.com/exchange/services/2006/messages" xmlns:t="http://schemas.microsoft.com/exchange/services/2006/types">
                 <m:ResponseMessages><m:FindItemResponseMessage ResponseClass="Success"><m:RootFolder><t:Items>
+                <t:CalendarItem><t:ItemId Id="A0"/><t:Subject>Prev day</t:Subject>
+                  <t:Start>2026-11-30T10:00:00Z</t:Start><t:End>2026-11-30T12:00:00Z</t:End><t:IsAllDayEvent>false</t:IsAllDayEvent></t:CalendarItem>
                 <t:CalendarItem><t:ItemId Id="A1"/><t:Subject>Review</t:Subject><t:Location>Room 9</t:Location>
                   <t:Categories><t:String>Work</t:String></t:Categories>
                   <t:Start>2026-12-01T23:00:00Z</t:Start><t:End>2026-12-02T01:00:00Z</t:End><t:IsAllDayEvent>false</t:IsAllDayEvent></t:CalendarItem>

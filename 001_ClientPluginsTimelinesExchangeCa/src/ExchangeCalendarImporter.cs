@@ -165,6 +165,9 @@ public static class ExchangeCalendarImporter
             var eventToImport = eventsToImport[i];
             if (eventToImport.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != eventToImport.Start.ToClockLocalTime())
                 continue;
+            // A timed event of a neighbouring day, fetched because of the widened window, is skipped.
+            if (!eventToImport.IsAllDayEvent && (eventToImport.End.ToClockLocalTime() <= from || eventToImport.Start.ToClockLocalTime() >= to))
+                continue;
 
             var activity = getNewActivity();
             activity.SourceId = eventToImport.ItemId.Id;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -30,8 +31,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             var findItem = new XElement(Messages + "FindItem", new XAttribute("Traversal", "Shallow"),
                 new XElement(Messages + "ItemShape", new XElement(Types + "BaseShape", "AllProperties")),
                 new XElement(Messages + "CalendarView",
-                    new XAttribute("StartDate", from.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ")),
-                    new XAttribute("EndDate", to.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"))),
+                    new XAttribute("StartDate", from.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)),
+                    new XAttribute("EndDate", to.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))),
                 new XElement(Messages + "ParentFolderIds",
                     new XElement(Types + "DistinguishedFolderId", new XAttribute("Id", "calendar"),
                         new XElement(Types + "Mailbox", new XElement(Types + "EmailAddress", calendarName)))));
