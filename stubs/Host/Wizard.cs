@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -88,9 +89,25 @@ namespace Finkit.ManicTime.Client.Main.Logic
 
 namespace Finkit.ManicTime.Common.Core
 {
-    public class DelegateCommand(Action execute)
+    public class DelegateCommand(Action execute) : ICommand
     {
-        public bool CanExecute { get; set; }
+        private bool canExecute;
+
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute
+        {
+            get => canExecute;
+            set
+            {
+                canExecute = value;
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        bool ICommand.CanExecute(object parameter) => CanExecute;
+
+        void ICommand.Execute(object parameter) => execute();
     }
 }
 
