@@ -38,7 +38,7 @@ public class CustomTitleTests : IDisposable
     }
 
     [Fact]
-    public void localRulesGiveTheDocumentFromTheTitle()
+    public void LocalRulesGiveTheDocumentFromTheTitle()
     {
         File.WriteAllText(commonRules, "notepad.exe\t^(.+?) - Notepad$\t\tcommon $1\n");
         File.WriteAllText(localRules, "# notepad.exe\t^(.+)$\nnotab\nnotepad.exe\t^(.+?) - Notepad$\n" +
@@ -60,7 +60,7 @@ public class CustomTitleTests : IDisposable
     }
 
     [Fact]
-    public void EditedlocalRulesAreReloaded()
+    public void EditedLocalRulesAreReloaded()
     {
         File.WriteAllText(localRules, "notepad.exe\t^(.+?) - Notepad$\n");
         Assert.Equal("document: a.txt | a.txt | CustomTitle | ", host.Document("notepad.exe 42 - a.txt - Notepad"));
@@ -84,6 +84,9 @@ public class CustomTitleTests : IDisposable
         Assert.Equal("document: report.txt | report.txt | CustomTitle | ", host.Document("notepad.exe 42 - report.txt - Notepad"));
         host.Run("set plugins.customTitle.jumpList.enabled true");
         Assert.Equal("document: report.txt | /docs/report.txt | CustomTitle | ", host.Document("notepad.exe 43 - report.txt - Notepad"));
+
+        File.Delete(Path.Combine(home, "Microsoft", "Windows", "Recent", "AutomaticDestinations", "notepad.automaticDestinations-ms"));
+        Assert.Equal("document: report.txt | report.txt | CustomTitle | ", host.Document("notepad.exe 44 - report.txt - Notepad"));
     }
 
     [Fact]

@@ -8,7 +8,8 @@ namespace Plugins.CustomTitle
 {
     /// <summary>
     /// Looks a document's full path up in the current user's automatic jump lists, newest entry
-    /// first. Each jump list is loaded again only when its file time changes.
+    /// first. Each jump list is loaded again only when its file time changes, and dropped once its
+    /// file is gone.
     /// </summary>
     public class JumpListRecentFileRetriever
     {
@@ -57,7 +58,10 @@ namespace Plugins.CustomTitle
         {
             if (!Directory.Exists(jumpListDir))
                 return Enumerable.Empty<AutomaticDestinationWithTimestamp>();
-            foreach (var file in Directory.GetFiles(jumpListDir, "*.automaticDestinations-ms"))
+            var files = Directory.GetFiles(jumpListDir, "*.automaticDestinations-ms");
+            foreach (var gone in jumpLists.Keys.Except(files).ToList())
+                jumpLists.Remove(gone);
+            foreach (var file in files)
             {
                 var fileTime = File.GetLastWriteTimeUtc(file);
                 if (!jumpLists.TryGetValue(file, out var loaded) || loaded.Timestamp != fileTime)
