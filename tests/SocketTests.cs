@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
@@ -88,6 +90,23 @@ public class SocketTests : IDisposable
 
         Assert.Equal(expected, Window("brave.exe - - x", expected));
         Assert.Equal(expected, Window("msedge.exe 9 - x", expected));
+        Assert.Equal(expected, Window("WebViewHost.exe 9 - x", expected));
+    }
+
+    [Fact]
+    public void OnlyThisMachinesExtensionsMayConnect()
+    {
+        var otherAddress = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
+            .First(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address)).Address;
+        using var fromNetwork = new ClientWebSocket();
+        using var fromWebPage = new ClientWebSocket();
+        fromWebPage.Options.SetRequestHeader("Origin", "https://example.org");
+
+        Assert.ThrowsAny<Exception>(() => fromNetwork.ConnectAsync(new Uri($"ws://{otherAddress}:{port}/Document"), CancellationToken.None).Wait());
+        Assert.ThrowsAny<Exception>(() => fromWebPage.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/Document"), CancellationToken.None).Wait());
+        Send("{\"ProcessName\":\"chrome.exe\",\"ProcessId\":5,\"Url\":\"https://example.org/\"}");
+        var expected = Answer("example.org | https://example.org/ | Website | ", "none");
+        Assert.Equal(expected, Window("chrome.exe 5 - x", expected));
     }
 }
 

@@ -11,6 +11,7 @@ namespace Plugins.Socket
         public DocumentExtension()
         {
             IgnoreExtensions = true;
+            OriginValidator = origin => origin == null || origin.Contains("-extension://");
         }
 
         protected override void OnMessage(MessageEventArgs e)
