@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Autofac;
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Xunit;
 
@@ -75,18 +78,35 @@ public class GoogleCalendarTests : IDisposable
     }
 
     [Fact]
-    public void DayViewGivesThatDaysEvents()
+    public void DayViewGivesTheEventsThatOverlapItsDays()
     {
         Assert.Equal("""
             2026-12-02 00:00 - 2026-12-02 01:00 | Work #AC725E | Deploy | active
             2026-12-02 00:00 - 2026-12-02 23:59 | Home #0B8043 | Holiday | inactive
             """.ReplaceLineEndings(), host.Run($"dayview {Timeline("signed-in")} 2026-12-02 2026-12-02"));
+        Assert.Equal("""
+            2026-12-01 09:00 - 2026-12-01 09:30 | Work #AC725E | Standup (Room 4) | active
+            2026-12-01 22:00 - 2026-12-02 01:00 | Work #AC725E | Deploy | active
+            2026-12-01 00:00 - 2026-12-02 23:59 | Home #0B8043 | Holiday | inactive
+            """.ReplaceLineEndings(), host.Run($"dayview {Timeline("signed-in")} 2026-12-01 2026-12-02"));
     }
 
     [Fact]
     public void TimelineWithoutStoredTokenFailsAtSignIn()
     {
         Assert.StartsWith("dayview error: ", host.Run($"dayview {Timeline("not-signed-in")} 2026-12-02 2026-12-02"));
+    }
+
+    [Fact]
+    public void WizardEditingATimelineWhoseCalendarsFailToLoadShowsTheError()
+    {
+        var wizard = host.Host.Container.Resolve<AddGoogleCalendarTimelineViewModel>();
+        wizard.State.EditedTimeline = host.Host.LoadTimeline(Timeline("not-signed-in"));
+
+        wizard.OnViewLoaded(false);
+
+        Assert.True(SpinWait.SpinUntil(() => wizard.Error != null, 5000));
+        Assert.False(wizard.ConnectionSuccessful);
     }
 
     [Fact]

@@ -50,14 +50,14 @@ public class GoogleCalendarImporter
                 group.DisplayName = calendarEventGroup.Title;
                 group.DisplayKey = group.DisplayName;
 
-                // A timed event is kept only when its unshifted start is at or before the shifted
-                // start of from and its unshifted end is at or after the shifted start of to.
-                // All-day events always pass.
+                // A timed event is kept when it overlaps the period: its unshifted start is at or
+                // before the shifted start of to and its unshifted end is at or after the shifted
+                // start of from. All-day events always pass.
                 return calendarEventGroup
                     .CalendarEvents
                     .Where(c => c.IsAllDay ||
-                                (c.StartTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift) &&
-                                 c.EndTime.DateTime.FromUnshiftedDateTime() >= to.AsStartDate(dayStartShift)))
+                                (c.StartTime.DateTime.FromUnshiftedDateTime() <= to.AsStartDate(dayStartShift) &&
+                                 c.EndTime.DateTime.FromUnshiftedDateTime() >= from.AsStartDate(dayStartShift)))
                     .Select(e =>
                     {
                         var result = createActivity();

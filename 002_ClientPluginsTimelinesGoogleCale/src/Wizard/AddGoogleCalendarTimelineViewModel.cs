@@ -135,7 +135,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 this.Title = (string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName)
                     ? Translation.Current["SPID30050"] : this.State.EditedTimeline.DisplayName);
 
-                await this.LoadCalendarsAsync();
+                try
+                {
+                    await this.LoadCalendarsAsync();
+                }
+                catch (Exception e)
+                {
+                    this.Error = e;
+                }
             }
             this.AuthorizeCommand.CanExecute = isNewTimeline;
         }
@@ -146,6 +153,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// </summary>
         private async void AuthorizeAsync()
         {
+            this.Error = null;
             this.IsRefreshing = true;
             this.ShowCancelButton = true;
             this.cancellationTokenSource = new CancellationTokenSource();
@@ -227,8 +235,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         }
 
         /// <summary>
-        /// Returns false, leaving the wizard on this page, when a new timeline has no credential or
-        /// no calendar is ticked.
+        /// Returns false, leaving the wizard on this page, when a new timeline has no credential, the
+        /// calendars never loaded or no calendar is ticked.
         /// </summary>
         private bool TrySave()
         {
@@ -257,8 +265,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Refresh interval is fixed at 15 minutes; nothing on this page changes it.
             googleTimeline.UpdateInterval = TimeSpan.FromMinutes(15);
 
-            // Assumes CalendarList was loaded; if calendars never loaded it is null and this
-            // throws.
+            if (this.CalendarList == null) { return false; }
+
             GoogleCalendarListItem[] calendarsToShow = CalendarList
                 .Where(cal => cal.IsChecked)
                 .ToArray();
