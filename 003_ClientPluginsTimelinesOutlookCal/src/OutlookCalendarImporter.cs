@@ -36,7 +36,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         outlook = MarshalEx.GetActiveObject("Outlook.Application");
                     }
-                    catch (FileNotFoundException ex)
+                    catch (COMException ex)
                     {
                         if (!ex.Message.Contains("Class not registered"))
                             throw;
@@ -104,11 +104,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     manicGroups.SetDefaultGroup(manicProject);
 
-                    // Sorting by Start and turning on IncludeRecurrences must happen before Find,
+                    // Sorting by Start and turning on IncludeRecurrences must happen before Restrict,
                     // or recurring occurrences are not expanded into the results.
                     InvokeMember(foundCalendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
                     InvokeMember(foundCalendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
-                    object matchingItems = InvokeMember(foundCalendarItems, "Find", BindingFlags.InvokeMethod, filter);
+                    object matchingItems = InvokeMember(foundCalendarItems, "Restrict", BindingFlags.InvokeMethod, filter);
                     object iter = InvokeMember(matchingItems, "GetFirst", BindingFlags.InvokeMethod);
 
                     // Subject groups are created per calendar, so the same subject in two
@@ -192,9 +192,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // Each item is released before moving to the next, so COM references do
                         // not pile up over large calendars.
                         Marshal.ReleaseComObject(iter);
-                        iter = InvokeMember(matchingItems, "FindNext", BindingFlags.InvokeMethod);
+                        iter = InvokeMember(matchingItems, "GetNext", BindingFlags.InvokeMethod);
                     }
 
+                    Marshal.ReleaseComObject(matchingItems);
                     Marshal.ReleaseComObject(foundCalendarItems);
                     Marshal.ReleaseComObject(calendarFolder);
                 }
@@ -234,7 +235,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 outlook = Activator.CreateInstance(outlookType);
                 // Get the MAPI namespace
-                var nameSpace = outlook.GetType().InvokeMember("GetNamespace", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, outlook, new object[] { });
+                var nameSpace = outlook.GetType().InvokeMember("GetNamespace", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, outlook, new object[] { "MAPI" });
                 // Get the folders in the namespace
                 var folders = nameSpace.GetType().InvokeMember("Folders", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, nameSpace, new object[] { });
 
