@@ -31,10 +31,9 @@ namespace Plugins.CustomTitle
                         text = File.ReadAllText(tmpRulesFilePath, System.Text.Encoding.UTF8);
                 });
 
-                // Splitting on Environment.NewLine means a file saved with other line endings can
-                // come through as a single line. Lines starting with '#' and lines with no tab
-                // after the first column are skipped, so cols[1] always exists.
-                return text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                // Lines end with CR, LF or both, whatever the platform. Lines starting with '#' and
+                // lines with no tab after the first column are skipped, so cols[1] always exists.
+                return text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(l => !l.StartsWith("#") && l.IndexOfAny(new char[] { '\t' }) > 0)
                     .Select(t =>
                     {
