@@ -213,10 +213,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 }
 
                 this.reloadCalendarList = true;
-                this.ConnectCommand();
                 // While editing, the connection is started automatically and the manual test
                 // button is disabled. A failed attempt turns it back on.
                 this.TestConnectionCommand.CanExecute = false;
+                this.ConnectCommand();
             }
         }
 
@@ -395,10 +395,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Cancel only acts while a connection attempt is running. It stops that attempt and
             // closes the wizard.
-            if (this.testConnectionCancellationTokenSource != null)
+            var cancellationTokenSource = this.testConnectionCancellationTokenSource;
+            if (cancellationTokenSource != null)
             {
-                this.testConnectionCancellationTokenSource.Cancel();
-                this.testConnectionCancellationTokenSource.Dispose();
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource.Dispose();
                 this.OnCloseRequested(MessageButtons.Cancel);
             }
         }
