@@ -44,6 +44,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // and never from the caller of BeginLoad.
             void Execute()
             {
+                Dictionary<Timeline, DayViewLoadResult> result;
                 try
                 {
                     // One result serves every requested timeline, read with the first timeline's
@@ -65,9 +66,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         .OrderBy(a => a.EndTime).ToArray();
                     // Every timeline gets the same activities with no folders; the requested
                     // timestamps are not used.
-                    var result = timelinesWithTimestamps.Keys.ToDictionary(t => t, t =>
+                    result = timelinesWithTimestamps.Keys.ToDictionary(t => t, t =>
                         new DayViewLoadResult(realActivities, new Folder[0], null));
-                    onLoadComplete(result, null);
                 }
                 catch (Exception e)
                 {
@@ -76,7 +76,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // timeline.
                     onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t =>
                         (DayViewLoadResult) null), e);
+                    return;
                 }
+                onLoadComplete(result, null);
             }
             // Returns immediately; results arrive only through onLoadComplete.
             ThreadHelper.QueueUserWorkItem(Execute);
