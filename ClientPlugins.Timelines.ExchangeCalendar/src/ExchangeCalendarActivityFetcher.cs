@@ -21,18 +21,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory m_TimelineEntityFactory;
         private readonly Office365Credentials m_Credentials;
-        private readonly Office365CalendarService m_Office365CalenderService;
+        private readonly Office365CalendarService m_Office365CalendarService;
         private readonly IPE m_Ipe;
         private readonly GlobalAppSettings m_globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory,
-            Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             m_TimelineEntityFactory = timelineEntityFactory;
             m_Credentials = credentials;
-            m_Office365CalenderService = office365CalenderService;
-            m_Ipe = iIpe;
+            m_Office365CalendarService = office365CalendarService;
+            m_Ipe = ipe;
             m_globalAppSettings = globalAppSettings;
         }
 
@@ -60,7 +60,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     () => m_TimelineEntityFactory.Create<Group>(timeline),
                     () => m_TimelineEntityFactory.Create<Activity>(timeline),
                     date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift),
-                    m_Office365CalenderService, m_Ipe.Decrypt, dayStartShift);
+                    m_Office365CalendarService, m_Ipe.Decrypt, dayStartShift);
                 foreach (Activity activity in activities.OrderBy(a => a.EndTime))
                     yield return activity;
             }

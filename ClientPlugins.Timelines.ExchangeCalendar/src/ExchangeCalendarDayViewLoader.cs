@@ -22,18 +22,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory m_TimelineEntityFactory;
         private readonly Office365Credentials m_Credentials;
-        private readonly Office365CalendarService m_Office365CalenderService;
+        private readonly Office365CalendarService m_Office365CalendarService;
         private readonly IPE m_Ipe;
         private readonly GlobalAppSettings m_globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(
             ITimelineEntityFactory timelineEntityFactory,
-            Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             m_TimelineEntityFactory = timelineEntityFactory;
             m_Credentials = credentials;
-            m_Office365CalenderService = office365CalenderService;
-            m_Ipe = iIpe;
+            m_Office365CalendarService = office365CalendarService;
+            m_Ipe = ipe;
             m_globalAppSettings = globalAppSettings;
         }
 
@@ -61,7 +61,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     Activity[] realActivities = ExchangeCalendarImporter.GetEvents(timeline,
                             () => m_TimelineEntityFactory.Create<Group>(timeline), 
                             () => m_TimelineEntityFactory.Create<Activity>(timeline),
-                            fromLocalTime, toLocalTime, m_Office365CalenderService, m_Ipe.Decrypt,
+                            fromLocalTime, toLocalTime, m_Office365CalendarService, m_Ipe.Decrypt,
                             m_globalAppSettings.GetSnapshot().GetDayStartShift())
                         .OrderBy(a => a.EndTime).ToArray();
                     // Every timeline gets the same activities with no folders; the requested

@@ -25,7 +25,7 @@ public static class ExchangeCalendarImporter
         Func<Activity> getNewActivity,
         DateTime from,
         DateTime to,
-        Office365CalendarService office365CalenderService,
+        Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword,
         TimeSpan dayStartShift)
     {
@@ -43,8 +43,8 @@ public static class ExchangeCalendarImporter
         {
             // The items query is started before the time zone request so both can run at once; the
             // time zone result is awaited first, then the items.
-            var calendarsWithItemsAsync = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync();
-            var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var calendarsWithItemsAsync = office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync();
+            var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
             var calendarsWithItems = calendarsWithItemsAsync.Result;
             // With no calendars selected, every event goes into the single main group instead of a
             // group per calendar.
@@ -123,7 +123,7 @@ public static class ExchangeCalendarImporter
         group.DisplayKey = group.DisplayName;
         // Fallback colour, shared with calendars that report no colour and with the legacy import
         // path.
-        group.Color = ColorHelper.RgbValuesToColor((byte)102, (byte)102, (byte)200);
+        group.Color = ColorHelper.RgbValuesToColor(102, 102, 200);
         return group;
     }
 
@@ -138,7 +138,7 @@ public static class ExchangeCalendarImporter
         group.DisplayKey = group.DisplayName;
         group.Color = color != null
             ? ColorHelper.ToRgb(color)
-            : ColorHelper.RgbValuesToColor((byte)102, (byte)102, (byte)200);
+            : ColorHelper.RgbValuesToColor(102, 102, 200);
         return group;
     }
 
@@ -155,7 +155,7 @@ public static class ExchangeCalendarImporter
     {
         List<Activity> activities = new();
         var group = getNewGroup();
-        group.Color = ColorHelper.RgbValuesToColor((byte)102, (byte)102, (byte)200);
+        group.Color = ColorHelper.RgbValuesToColor(102, 102, 200);
         group.DisplayName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
         group.SourceId = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
         group.DisplayKey = group.DisplayName;

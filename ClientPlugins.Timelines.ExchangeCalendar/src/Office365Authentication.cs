@@ -64,7 +64,7 @@ public class Office365Authentication
 
             // Must be registered before GetAccountsAsync, otherwise the cache is empty and no
             // account is found.
-            clientApp.UserTokenCache.SetBeforeAccess(RefreshTokenFromCacheAsync);
+            clientApp.UserTokenCache.SetBeforeAccess(RefreshTokenFromCache);
             IEnumerable<IAccount> accounts = await clientApp.GetAccountsAsync().ConfigureAwait(false);
             // With no cached account this is null, and the silent call then fails with a
             // UI-required error that falls through to interactive sign-in.
@@ -98,7 +98,7 @@ public class Office365Authentication
         }
     }
 
-    private void RefreshTokenFromCacheAsync(TokenCacheNotificationArgs args)
+    private void RefreshTokenFromCache(TokenCacheNotificationArgs args)
     {
         if (cachedTokens != null)
         {

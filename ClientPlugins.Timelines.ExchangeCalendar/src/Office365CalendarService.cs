@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading.Tasks.Sources;
 using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -39,7 +38,6 @@ public class Office365CalendarService
     {
         await RefreshToken(timeline).ConfigureAwait(false);
 
-        CalendarWithItems? calendarsWithItems = null;
         var calendars = await dataAccessApi.GetCalendars(globCredentials.AccessToken).ConfigureAwait(false);
 
         var selectedCalendars = timeline?.SelectedCalendars;
@@ -50,17 +48,14 @@ public class Office365CalendarService
                 calendars.Where(calendar => calendar.IsDefault).ToList()
                 : calendars.Where(calendar => selectedCalendars!.Contains(calendar.Id)).ToList();
         
-        var enumerable = selectedCalendarsData;
-
-        foreach (var calendar in enumerable)
+        foreach (var calendar in selectedCalendarsData)
         {
             // All items of one calendar are buffered before it is yielded, so each result holds
             // the complete item list for the range.
             var calendarItems = await GetItemsForCalendar(calendar.Id!, from, to)
                 .ToArrayAsync();
             
-            calendarsWithItems = new CalendarWithItems(calendar, calendarItems);
-            yield return calendarsWithItems;
+            yield return new CalendarWithItems(calendar, calendarItems);
         }
 
         async IAsyncEnumerable<CalendarItem> GetItemsForCalendar(string calendarId, DateTime start, DateTime end)
@@ -79,9 +74,7 @@ public class Office365CalendarService
     {
         await RefreshToken(timeline).ConfigureAwait(false);
         
-        var calendarsData = await dataAccessApi.GetCalendars(globCredentials.AccessToken).ConfigureAwait(false);
-
-        return calendarsData;
+        return await dataAccessApi.GetCalendars(globCredentials.AccessToken).ConfigureAwait(false);
     }
 
     public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
@@ -106,9 +99,7 @@ public class Office365CalendarService
     public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline? timeline = null)
     {
         await RefreshToken(timeline).ConfigureAwait(false);
-        var result = await dataAccessApi.GetCalendarTimeZoneSetting(globCredentials.AccessToken).ConfigureAwait(false);
-
-        return result;
+        return await dataAccessApi.GetCalendarTimeZoneSetting(globCredentials.AccessToken).ConfigureAwait(false);
     }
 
     private async Task RefreshToken(ExchangeCalendarTimeline? timeline, CancellationToken cancellationToken = default)

@@ -175,12 +175,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
         }
 
-        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.authentication = authentication;
-            this.office365CalendarService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
 
             Name = Translation.Current["001059"]; // Exchange calendar in wizard
             Title = Translation.Current["001059"];
@@ -253,7 +253,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     // This goes through the dispatcher to re-enable the connect command from
                     // whatever thread the failure arrived on. This matters after editing, where
                     // OnViewLoaded had disabled it.
-                    Application.Current.Dispatcher.Invoke(this.NextMoveToNextPageCommandCanExecute);
+                    Application.Current.Dispatcher.Invoke(this.EnableTestConnectionCommand);
                     ApplicationLog.WriteError(e);
                     IsAuthSuccess = false;
                     CalendarListVisible = false;
@@ -342,10 +342,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 // If the calendar list never loaded, CalendarList is null and this throws. The
                 // catch below then rejects the page and shows the error.
-                var selectedCalendarsIds = CalendarList.Where(d => d.IsChecked).ToArray();
+                var selectedCalendars = CalendarList.Where(d => d.IsChecked).ToArray();
                 // At least one calendar must be selected. Otherwise the timeline is not saved and
                 // the wizard stays on this page.
-                if (!selectedCalendarsIds.Any())
+                if (!selectedCalendars.Any())
                 {
                     ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["001062"], Translation.Current["000166"], MessageButtons.Ok);
                     NoCalendarsSelectedMessageVisible = true;
@@ -356,7 +356,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     NoCalendarsSelectedMessageVisible = false;
                 }
 
-                timeline.SelectedCalendars = selectedCalendarsIds.Select(d => d.Id).ToArray();
+                timeline.SelectedCalendars = selectedCalendars.Select(d => d.Id).ToArray();
 
                 // A new timeline is added only after all checks pass, so a rejected page leaves
                 // the state untouched.
@@ -404,7 +404,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
         }
 
-        private bool NextMoveToNextPageCommandCanExecute()
+        private bool EnableTestConnectionCommand()
         {
             // The assignment both enables the command and yields true, which satisfies the
             // dispatcher's function signature.
