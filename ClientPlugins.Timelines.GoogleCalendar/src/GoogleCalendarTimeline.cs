@@ -1,11 +1,6 @@
-using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Linq;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -15,13 +10,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     public int GroupColor
     {
       get => GetPropertyValueOrDefault<int>(StringTable.Lookup(14561));
-      set => Properties[StringTable.Lookup(14561)] = (object) value;
+      set => Properties[StringTable.Lookup(14561)] = value;
     }
 
     public string[] CalendarsToShow
     {
       get => GetPropertyValueOrDefault<string[]>(StringTable.Lookup(14917));
-      set => Properties[StringTable.Lookup(14917)] = (object) value;
+      set => Properties[StringTable.Lookup(14917)] = value;
     }
 
     /// <summary>
@@ -45,26 +40,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     /// </summary>
     public override ValidationResult Validate(object value, CultureInfo cultureInfo)
     {
-      ValidationResult validationResult = new ValidationResult(ArrayTable.GetInt(2) != 0, (object) null);
+      ValidationResult validationResult = new ValidationResult(ArrayTable.GetInt(2) != 0, null);
       if (value == null)
-        value = (object) string.Empty;
+        value = string.Empty;
       // A null value is first turned into an empty string, so null and empty text both take this
       // branch and get the message result. Text longer than the threshold keeps the default
       // result.
       if (value.ToString().Length <= ArrayTable.GetInt(3))
-        validationResult = new ValidationResult(ArrayTable.GetInt(3) != 0, (object) StringTable.Lookup(14681));
+        validationResult = new ValidationResult(ArrayTable.GetInt(3) != 0, StringTable.Lookup(14681));
       return validationResult;
-    }
-  }
-}
-
-namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
-{
-  public partial class AddGoogleCalendarTimelineView : ViewControl
-  {
-    public AddGoogleCalendarTimelineView()
-    {
-      InitializeComponent();
     }
   }
 }
