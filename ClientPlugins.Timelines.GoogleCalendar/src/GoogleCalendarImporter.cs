@@ -36,8 +36,6 @@ public class GoogleCalendarImporter
             .Result
             .SelectMany(calendarEventGroup =>
             {
-                string pluginTooltipDescription;
-
                 // The snapshot is re-read for each calendar, so a settings change during the
                 // import can shift later calendars differently.
                 DayStartShift dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
@@ -69,9 +67,8 @@ public class GoogleCalendarImporter
                             ? ""
                             : " (" + e.Location + ")");
                         result.Group = group;
-                        pluginTooltipDescription = e.Description;
-                        result.TooltipDescription = result.DisplayName.GetPluginTooltipDescription(pluginTooltipDescription);
-                        result.DetailsDescription = result.DisplayName.GetPluginDetailsDescription(pluginTooltipDescription);
+                        result.TooltipDescription = result.DisplayName.GetPluginTooltipDescription(e.Description);
+                        result.DetailsDescription = result.DisplayName.GetPluginDetailsDescription(e.Description);
 
                         if (e.IsAllDay)
                         {

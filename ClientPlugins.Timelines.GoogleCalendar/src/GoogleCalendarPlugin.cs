@@ -44,21 +44,15 @@ public class GoogleCalendarPlugin
         sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
     }
 
-    /// <summary>
-    /// These literals must stay equal to TimelineTypeName and DisplayNameKey, because attribute
-    /// arguments need constants and the type is registered under this name.
-    /// </summary>
     [TimelineType(
-        name: "ManicTime/GoogleCalendar",
-        displayName: "ManicTime.Plugin.GoogleCalendar.Name")]
+        name: TimelineTypeName,
+        displayName: DisplayNameKey)]
     public GoogleCalendarTimeline CreateGoogleCalendarTimelineType(TimelineType timelineType)
     {
-        string groupName = "ManicTime/GoogleCalendar";
-        string groupDisplayName = "ManicTime.Plugin.GoogleCalendar.Name";
         return new GoogleCalendarTimeline(
             timelineType,
-            groupName,
-            groupDisplayName,
+            TimelineTypeName,
+            DisplayNameKey,
             timeline => timeline.TimelineType.GetDefaultDisplayName());
     }
 }

@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar;
 public class GoogleCalendarService
 {
     private readonly FileDataStore _fileDataStore;
-    private readonly string _sclientSecret = "YOUR_CLIENT_SECRET";
+    private readonly string _clientSecret = "YOUR_CLIENT_SECRET";
     private readonly string _clientId = "YOUR_CLIENT_ID.apps.googleusercontent.com";
     public IDictionary<string, ColorDefinition> CalendarColors { get; set; }
     public GoogleCalendarService(string keyPath)
@@ -35,7 +35,7 @@ public class GoogleCalendarService
             var secrets = new ClientSecrets
             {
                 ClientId = _clientId,
-                ClientSecret = _sclientSecret
+                ClientSecret = _clientSecret
             };
             // Only the read-only calendar scope is requested. Asking for a wider scope means the
             // user must grant consent again.
@@ -44,13 +44,12 @@ public class GoogleCalendarService
             // The timeline key is the user name for the token store, so each timeline keeps its
             // own sign-in. A stored token is reused, and the browser consent flow runs only when
             // none is found.
-            var credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(
+            return await GoogleWebAuthorizationBroker.AuthorizeAsync(
                 secrets,
                 scopes,
                 timelineKey,
                 cancellationToken,
                 _fileDataStore).ConfigureAwait(false);
-            return credential;
         }
         catch (ArgumentException)
         { throw new Exception("You may face an error \"could not fetch the calendar events , error \"force close \" after accepting then googlecalendar permissions"); }
@@ -66,22 +65,20 @@ public class GoogleCalendarService
             await GetColorsAsync(timelineKey);
         }
         var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
-        var events = await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
-        return events;
+        return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
     }
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
     {
         var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
         var calendarList = await GoogleApiService.GetCalendarListAsync(service);
-        return calendarList.Items.Select(OnCalendarListAdded).ToArray();
+        return calendarList.Items.Select(ToCalendarListItem).ToArray();
     }
 
     private async Task GetColorsAsync(string timelineKey)
     {
         var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
-        var colors = await GoogleApiService.GetColorsAsync(service);
-        CalendarColors = colors;
+        CalendarColors = await GoogleApiService.GetColorsAsync(service);
     }
 
     private async Task<CalendarService> GetCalendarService(string timelineKey)
@@ -89,23 +86,22 @@ public class GoogleCalendarService
         // CancellationToken.None means the sign-in started here cannot be cancelled by the caller.
         var userCredential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
         // Create Google Calendar API service.
-        var service = new CalendarService(new BaseClientService.Initializer
+        return new CalendarService(new BaseClientService.Initializer
         {
             HttpClientInitializer = userCredential,
             ApplicationName = "ManicTime Client Calendar Extension"
         });
-        return service;
     }
 
-    private Color ToMediaColor(int gcolor)
+    private Color ToMediaColor(int argb)
     {
         // The int is read as packed ARGB, with alpha in the top byte. For example, 0xFF102030
         // gives A 255, R 16, G 32 and B 48.
-        var color = System.Drawing.Color.FromArgb(gcolor);
+        var color = System.Drawing.Color.FromArgb(argb);
         return Color.FromArgb(color.A, color.R, color.G, color.B);
     }
 
-    private GoogleCalendarListItem OnCalendarListAdded(CalendarListEntry googleCalendarListEntry)
+    private GoogleCalendarListItem ToCalendarListItem(CalendarListEntry googleCalendarListEntry)
     {
         // Every calendar starts unchecked, so the user chooses which calendars to show.
         return new GoogleCalendarListItem
