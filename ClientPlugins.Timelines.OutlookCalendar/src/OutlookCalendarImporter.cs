@@ -96,13 +96,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     }
                     object foundCalendarItems = InvokeMember(calendarFolder, "Items", BindingFlags.InvokeMethod);
 
-                    var manicProject = getNewGroup();
-                    manicProject.Color = outlookCalendar.Color;
-                    manicProject.DisplayName = outlookCalendar.Name;
-                    manicProject.DisplayKey = manicProject.DisplayName;
-                    manicProject.SourceId = outlookCalendar.OutlookCalendarId;
+                    var calendarGroup = getNewGroup();
+                    calendarGroup.Color = outlookCalendar.Color;
+                    calendarGroup.DisplayName = outlookCalendar.Name;
+                    calendarGroup.DisplayKey = calendarGroup.DisplayName;
+                    calendarGroup.SourceId = outlookCalendar.OutlookCalendarId;
 
-                    manicGroups.SetDefaultGroup(manicProject);
+                    manicGroups.SetDefaultGroup(calendarGroup);
 
                     // Sorting by Start and turning on IncludeRecurrences must happen before Restrict,
                     // or recurring occurrences are not expanded into the results.
@@ -119,10 +119,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         var startTime = (DateTime)InvokeMember(iter, "Start", BindingFlags.InvokeMethod | BindingFlags.GetProperty);
                         var endTime = (DateTime)InvokeMember(iter, "End", BindingFlags.InvokeMethod | BindingFlags.GetProperty);
-                        var AllDayEvent = (bool)InvokeMember(iter, "AllDayEvent", BindingFlags.InvokeMethod | BindingFlags.GetProperty);
+                        var allDayEvent = (bool)InvokeMember(iter, "AllDayEvent", BindingFlags.InvokeMethod | BindingFlags.GetProperty);
 
                         // An event that is not all-day is taken only if it lies between from and to dates and ends after it starts
-                        bool isInRange = AllDayEvent
+                        bool isInRange = allDayEvent
                             ? DateTimeHelper.FromUnshiftedDateTime(startTime) <= from.AsStartDate(dayStartShift)
                             : startTime <= to && endTime >= from && startTime < endTime;
 
@@ -134,8 +134,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             var sourceBody = InvokeMember(iter, "Body", BindingFlags.InvokeMethod | BindingFlags.GetProperty).ToString();
                             var body = InvokeMember(iter, "Body", BindingFlags.InvokeMethod | BindingFlags.GetProperty).ToString();
 
-                            Activity activity = null;
-                            activity = getNewActivity();
+                            Activity activity = getNewActivity();
                             // The body text serves as the source id, so items with identical
                             // bodies share an id.
                             activity.SourceId = sourceBody;
@@ -167,16 +166,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             // Joins the location and body with a newline only when both are
                             // present. For example, location "Room 4" and body "Agenda" give
                             // "Location: Room 4\nAgenda". If both are empty the result is empty.
-                            var newtooltipdescription = String.IsNullOrEmpty(location) && String.IsNullOrEmpty(body) ? "" : ((!String.IsNullOrEmpty(location)) ? "Location: " + location : "") + ((!String.IsNullOrEmpty(location) && !String.IsNullOrEmpty(body)) ? Environment.NewLine : "") + ((!String.IsNullOrEmpty(body)) ? body : "");
-                            var shrugDetailsDescription = newtooltipdescription;
-                            activity.TooltipDescription = newtooltipdescription;
-                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(shrugDetailsDescription);
-                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(shrugDetailsDescription);
+                            var tooltipDescription = String.IsNullOrEmpty(location) && String.IsNullOrEmpty(body) ? "" : ((!String.IsNullOrEmpty(location)) ? "Location: " + location : "") + ((!String.IsNullOrEmpty(location) && !String.IsNullOrEmpty(body)) ? Environment.NewLine : "") + ((!String.IsNullOrEmpty(body)) ? body : "");
+                            activity.TooltipDescription = tooltipDescription;
+                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltipDescription);
+                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltipDescription);
 
                             // All-day events cover the whole requested window and are marked
                             // inactive. Timed events are clipped to from..to; for example,
                             // 08:00–10:00 with from=09:00 becomes 09:00–10:00.
-                            if (AllDayEvent)
+                            if (allDayEvent)
                             {
                                 activity.StartTime = from;
                                 activity.EndTime = to;
@@ -261,7 +259,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// folders are searched only at depths 0 and 1, which covers stores and their top-level
         /// folders without scanning every mail folder.
         /// </summary>
-        private static void LoopOverAllFolders(List<OutlookCalendarFolder> outlookCalendarFolders, String parentString, object folders, int callCounter)
+        private static void LoopOverAllFolders(List<OutlookCalendarFolder> outlookCalendarFolders, String parentString, object folders, int depth)
         {
             object currentFolder = folders.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, folders, new object[] { });
             while (currentFolder != null)
@@ -272,19 +270,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     // You can access all the info here, and loop over further
                     object defaultItemType = currentFolder.GetType().InvokeMember("DefaultItemType", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, currentFolder, new object[] { });
-                    object tryingFolderName = currentFolder.GetType().InvokeMember("Name", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, currentFolder, new object[] { });
+                    object folderName = currentFolder.GetType().InvokeMember("Name", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, currentFolder, new object[] { });
                     // 1 means calendar items
                     if ((int)defaultItemType == 1)
                     {
-                        object tryingFolder_Id = currentFolder.GetType().InvokeMember("EntryID", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, currentFolder, new object[] { });
+                        object folderId = currentFolder.GetType().InvokeMember("EntryID", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, currentFolder, new object[] { });
                         // Nested names are joined with the OnScreenPath resource, for example
                         // "Mailbox" + separator + "Calendar".
-                        outlookCalendarFolders.Add(new OutlookCalendarFolder { Name = (string.IsNullOrEmpty(parentString) ? tryingFolderName.ToString() : (parentString + Resources.OnScreenPath + (tryingFolderName == null ? null : tryingFolderName.ToString()))), Id = tryingFolder_Id.ToString() });
+                        outlookCalendarFolders.Add(new OutlookCalendarFolder { Name = (string.IsNullOrEmpty(parentString) ? folderName.ToString() : (parentString + Resources.OnScreenPath + (folderName == null ? null : folderName.ToString()))), Id = folderId.ToString() });
                     }
                     object foldersOfSubFolders = currentFolder.GetType().InvokeMember("Folders", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null, currentFolder, new object[] { });
-                    if ((int)defaultItemType == 1 || callCounter <= 1)
+                    if ((int)defaultItemType == 1 || depth <= 1)
                     {
-                        LoopOverAllFolders(outlookCalendarFolders, (string.IsNullOrEmpty(parentString) ? tryingFolderName.ToString() : (parentString + Resources.OnScreenPath + (tryingFolderName == null ? null : tryingFolderName.ToString()))), foldersOfSubFolders, callCounter + 1);
+                        LoopOverAllFolders(outlookCalendarFolders, (string.IsNullOrEmpty(parentString) ? folderName.ToString() : (parentString + Resources.OnScreenPath + (folderName == null ? null : folderName.ToString()))), foldersOfSubFolders, depth + 1);
                     }
                     Marshal.ReleaseComObject(foldersOfSubFolders);
                 }

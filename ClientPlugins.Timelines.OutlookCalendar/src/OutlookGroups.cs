@@ -85,9 +85,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 return this.DefaultGroup;
             }
-            string spesificCategoryName = categories.Split(',').First().Trim();
-            Group SpesificDefinedGroup = this.FirstOrDefault(g => g.DisplayName == spesificCategoryName);
-            return SpesificDefinedGroup ?? this.DefaultGroup;
+            string specificCategoryName = categories.Split(',').First().Trim();
+            Group specificDefinedGroup = this.FirstOrDefault(g => g.DisplayName == specificCategoryName);
+            return specificDefinedGroup ?? this.DefaultGroup;
         }
     }
 }
