@@ -18,7 +18,7 @@ namespace Plugins.CustomTitle
         private readonly string fullFilePath;
         private readonly string fileName;
         private readonly string parentDirectoryFullPath;
-        private readonly string parentDirectoryName;
+        private readonly string grandparentDirectoryFullPath;
 
         public event EventHandler Changed
         {
@@ -33,7 +33,7 @@ namespace Plugins.CustomTitle
             fileName = Path.GetFileName(path);
             // This is the grandparent folder, so the second watcher sees renames of the file's own
             // folder as entries inside it.
-            parentDirectoryName = Path.GetDirectoryName(parentDirectoryFullPath);
+            grandparentDirectoryFullPath = Path.GetDirectoryName(parentDirectoryFullPath);
         }
 
         public void Start()
@@ -64,7 +64,7 @@ namespace Plugins.CustomTitle
                     watcher.Created += watcher_Changed;
 
                     // Watch parent directory
-                    watcherParentDirectory = new FileSystemWatcher(parentDirectoryName)
+                    watcherParentDirectory = new FileSystemWatcher(grandparentDirectoryFullPath)
                     {
                         // Won't watch recursively
                         IncludeSubdirectories = false,

@@ -20,15 +20,15 @@ namespace Plugins.CustomTitle
         /// parse error is logged and also gives an empty array, so the caller never sees an
         /// exception.
         /// </summary>
-        private static WindowRule[] GetRulesFromFile(string tmpRulesFilePath) 
+        private static WindowRule[] GetRulesFromFile(string rulesFilePath) 
         {
             try
             {
                 string text = "";
                 IOHelper.PerformIOActionWithRetry(() =>
                 {
-                    if (File.Exists(tmpRulesFilePath))
-                        text = File.ReadAllText(tmpRulesFilePath, System.Text.Encoding.UTF8);
+                    if (File.Exists(rulesFilePath))
+                        text = File.ReadAllText(rulesFilePath, System.Text.Encoding.UTF8);
                 });
 
                 // Lines end with CR, LF or both, whatever the platform. Lines starting with '#' and
@@ -85,7 +85,7 @@ namespace Plugins.CustomTitle
         private readonly string localRulesDir;
         private readonly JumpListRecentFileRetriever jumpListRecentFileRetriever;
         private readonly RecentFileCache recentFileCache;
-        private CustomTitleFileWatcher commonRuleFileWatcher;
+        private CustomTitleFileWatcher localRulesFileWatcher;
         private string localRulesFilePath;
         private string commonRulesFilePath;
         private WindowRule[] _rulesFromFiles;
@@ -155,8 +155,7 @@ namespace Plugins.CustomTitle
                         var value = recentFileCache.GetOrClearFromCache(application);
                         if (value != null)
                         {
-                            result = value;
-                            return result;
+                            return value;
                         }
 
                         // The first matching rule that gives a non-empty group name wins. Rules
@@ -239,16 +238,14 @@ namespace Plugins.CustomTitle
                                         if (filePath != null || recentFileCache.CheckJumpListFileRetryExceeded(true))
                                             recentFileCache.Cache(application, di);
                                     }
-                                    result = di;
-                                    return result;
+                                    return di;
                                 }
 
                                 var documentInfo = new DocumentInfo() { DocumentGroupName = documentGroupName, DocumentName = documentName, DocumentType = "CustomTitle" };
                                 // The plain title-derived result is always cached, since no file
                                 // lookup will improve it.
                                 recentFileCache.Cache(application, documentInfo);
-                                result = documentInfo;
-                                return result;
+                                return documentInfo;
                             }
                         }
                     }
@@ -298,9 +295,9 @@ namespace Plugins.CustomTitle
             {
                 DisposeCurrent();
 
-                commonRuleFileWatcher = new CustomTitleFileWatcher(localRulesFilePath);
-                commonRuleFileWatcher.Changed += TitleFileWatcherChanged;
-                commonRuleFileWatcher.Start();
+                localRulesFileWatcher = new CustomTitleFileWatcher(localRulesFilePath);
+                localRulesFileWatcher.Changed += TitleFileWatcherChanged;
+                localRulesFileWatcher.Start();
             }
 
             catch (Exception e)
@@ -311,15 +308,15 @@ namespace Plugins.CustomTitle
 
         private void DisposeCurrent()
         {
-            if (commonRuleFileWatcher != null)
+            if (localRulesFileWatcher != null)
             {
-                commonRuleFileWatcher.Changed -= TitleFileWatcherChanged;
-                commonRuleFileWatcher.Stop();
-                commonRuleFileWatcher = null;
+                localRulesFileWatcher.Changed -= TitleFileWatcherChanged;
+                localRulesFileWatcher.Stop();
+                localRulesFileWatcher = null;
             }
         }
 
-        // invalidedate cached rules if rules file has changed
+        // invalidate cached rules if rules file has changed
         private void TitleFileWatcherChanged(object sender, EventArgs e)
         {
             lock (syncRoot)
