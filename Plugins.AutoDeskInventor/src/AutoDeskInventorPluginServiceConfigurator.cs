@@ -1,7 +1,6 @@
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
-using Plugins.AutoDeskInventor;
 
 namespace Plugins.AutoDeskInventor;
 

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common.Win32.COM;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Plugins.AutoDeskInventor;
 
@@ -29,7 +27,7 @@ public class InventorRetriever : DocumentRetreiverBase
         return GetActiveDocument();
     }
     #endregion
-    #region Retreivers
+    #region Retrievers
     private DocumentInfo GetActiveDocument()
     {
         DocumentInfo documentInfo;
