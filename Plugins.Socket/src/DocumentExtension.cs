@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using WebSocketSharp;
 using WebSocketSharp.Server;
-using BrowserMessage = Plugins.Socket.BrowserMessage;
 
 namespace Plugins.Socket
 {
