@@ -5,25 +5,25 @@ internal class DocumentRecord
   private readonly string directoryName;
   private readonly string fileName;
   private readonly DateTime lastWriteTimeUtc;
-  private readonly int index;
+  private readonly int timesOpened;
   private readonly string title;
-  private readonly string tag;
+  private readonly string profile;
   public string DirectoryName => directoryName;
   public string FileName => fileName;
   public DateTime LastWriteTimeUtc => lastWriteTimeUtc;
-  public int Index => index;
+  public int TimesOpened => timesOpened;
   public string Title => title;
-  public string Tag => tag;
+  public string Profile => profile;
   /// <summary>
-  /// Holds one recents entry; index carries the entry's open count as read from the file.
+  /// Holds one recents entry as read from the file.
   /// </summary>
-  public DocumentRecord(string directoryName, string fileName, DateTime lastWriteTimeUtc, int index, string title, string tag)
+  public DocumentRecord(string directoryName, string fileName, DateTime lastWriteTimeUtc, int timesOpened, string title, string profile)
   {
     this.directoryName = directoryName;
     this.fileName = fileName;
     this.lastWriteTimeUtc = lastWriteTimeUtc;
-    this.index = index;
+    this.timesOpened = timesOpened;
     this.title = title;
-    this.tag = tag;
+    this.profile = profile;
   }
 }
