@@ -48,14 +48,14 @@ public static class ExchangeCalendarImporter
             var calendarsWithItems = calendarsWithItemsAsync.Result;
             // With no calendars selected, every event goes into the single main group instead of a
             // group per calendar.
-            return GetActivitiesFromCalendarItemType(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, timezoneSetting, timeline.SelectedCalendars.IsNullOrEmpty());
+            return GetActivitiesFromCalendarsWithItems(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, timezoneSetting, timeline.SelectedCalendars.IsNullOrEmpty());
         }
 
         // Reached when neither the legacy name pair nor an access token is set.
         throw new Exception("Missing timeline user name, Exchange calendar name or access token from timeline properties");
     }
 
-    private static Activity[] GetActivitiesFromCalendarItemType(Func<Activity> getNewActivity,
+    private static Activity[] GetActivitiesFromCalendarsWithItems(Func<Activity> getNewActivity,
         Func<Group> getNewGroup,
         CalendarWithItems[] eventsToImport,
         DateTime from,

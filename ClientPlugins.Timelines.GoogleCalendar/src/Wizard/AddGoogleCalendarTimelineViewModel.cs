@@ -65,7 +65,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (error == value) { return; }
                 error = value;
                 OnPropertyChanged(nameof(ConnectionSuccessful));
-                Finkit.ManicTime.Client.Main.Views.ViewHelper.ShowError(WindowHost, error);
+                ViewHelper.ShowError(WindowHost, error);
             }
         }
 
